@@ -112,7 +112,7 @@ namespace WWTidcrl40
                 options[0].optionType = ManagedIDCRL.IDCRL_OPTION_ID.IDCRL_OPTION_ENVIRONMENT;
                 options[0].proxyUserInfo = env;
 
-                ManagedIDCRL idcrl = new ManagedIDCRL();
+                idcrl = new ManagedIDCRL();
                 // The Guid constructor throws FormatException for a malformed string. That
                 // exception is not an IDCRLException, so it passes through uncaught.
                 Guid guid = new Guid(guidgen);

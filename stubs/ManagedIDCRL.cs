@@ -75,9 +75,9 @@ namespace Microsoft.LiveID.IDCRL
             public string token;
         }
 
-        // Handles belong to the process, as a native library's do, not to one ManagedIDCRL object.
-        private static readonly Dictionary<int, Identity> identities = new Dictionary<int, Identity>();
-        private static int lastHandle = 0;
+        // Handles belong to the ManagedIDCRL object that created them.
+        private readonly Dictionary<int, Identity> identities = new Dictionary<int, Identity>();
+        private int lastHandle = 0;
 
         public void InitializeEx(ref Guid appId, int version, uint flags, Initialize_Options[] options)
         {
@@ -156,7 +156,7 @@ namespace Microsoft.LiveID.IDCRL
                 : null;
         }
 
-        private static Identity LoggedOn(int identity)
+        private Identity LoggedOn(int identity)
         {
             Identity found;
             if (!identities.TryGetValue(identity, out found) || found.requestStatus == null)

@@ -121,7 +121,7 @@ namespace WWTidcrl40
                 // so this must come before setting the credential, the callback and the logon.
                 idcrl.CreateIdentityHandle(username, 0xFF, out identity);
                 idcrl.SetCredential(this.identity, "ps:password", this.password);
-                idcrl.SetIdentityCallback(this.identity, new ManagedIDCRL.CallBackDelegateWithData(this.setContinueFlag), new IntPtr(0));
+                idcrl.SetIdentityCallback(this.identity, new ManagedIDCRL.CallBackDelegateWithData(this.setContinueFlag), IntPtr.Zero);
 
                 ManagedIDCRL.RSTParams[] rst_params = new ManagedIDCRL.RSTParams[1];
                 rst_params[0] = new ManagedIDCRL.RSTParams();

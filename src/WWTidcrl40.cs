@@ -157,7 +157,7 @@ namespace WWTidcrl40
         {
             try
             {
-                ManagedIDCRL.IDCRL_STATUS_CURRENT currentToken = new ManagedIDCRL.IDCRL_STATUS_CURRENT();
+                ManagedIDCRL.IDCRL_STATUS_CURRENT currentToken;
                 idcrl.GetAuthenticationStatus(identity, this.serviceName, 1, out currentToken);
 
                 // Check if everything went OK or if we need UI                
@@ -175,10 +175,10 @@ namespace WWTidcrl40
                 }
                 else
                 {
-                    ManagedIDCRL.AuthState authState = new ManagedIDCRL.AuthState();
+                    ManagedIDCRL.AuthState authState;
                     idcrl.AuthIdentityToService(identity, this.serviceName, this.servicePolicy, 0x10000, out authState);
 
-                    ManagedIDCRL.SHA1 sha1 = new ManagedIDCRL.SHA1();
+                    ManagedIDCRL.SHA1 sha1;
 
                     idcrl.GetWebAuthUrlEx(identity, ManagedIDCRL.WebAuthOptions.IDCRL_WEBAUTH_PERSISTENT, null, this.servicePolicy, addparams, out sha1);
 
@@ -206,7 +206,7 @@ namespace WWTidcrl40
 
                     foreach (string currentProperty in properties)
                     {
-                        string property = null;
+                        string property;
                         idcrl.GetIdentityPropertyByName(identity, currentProperty, out property);
                         // A property that comes back null is still stored, so getProperty returns
                         // null both for it and for an unknown key.

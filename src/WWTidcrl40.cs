@@ -157,11 +157,11 @@ namespace WWTidcrl40
         {
             try
             {
-                ManagedIDCRL.IDCRL_STATUS_CURRENT currentToken;
-                idcrl.GetAuthenticationStatus(identity, this.serviceName, 1, out currentToken);
+                ManagedIDCRL.IDCRL_STATUS_CURRENT currentStatus;
+                idcrl.GetAuthenticationStatus(identity, this.serviceName, 1, out currentStatus);
 
                 // Check if everything went OK or if we need UI                
-                int requestStatus = currentToken.hrRequestStatus;
+                int requestStatus = currentStatus.hrRequestStatus;
                 // This status, like any other nonzero status, returns false and leaves loggedInfo
                 // as it was.
                 if ((uint)requestStatus == 0x80048821)
